@@ -191,6 +191,9 @@ public class JobTests : HostTest
         var arrow = Textures.Last(t => t.Rotation != 0f);
         Assert.Equal(90f, arrow.Rotation, 2);
         Assert.Equal(1920f - 60f, arrow.Rect.center.x, 1);
+        Run("move 1 0 1.6 -10\nwait 0.3");
+        Assert.DoesNotContain(Labels, l => l.StartsWith("RARE"));
+        Assert.Equal(135f, Textures.Last(t => t.Rotation != 0f).Rotation, 2);
     }
 
     [Fact]

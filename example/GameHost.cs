@@ -67,8 +67,9 @@ namespace CosmeticBoxScanner.Example
                 case "box": RoundDirector.instance.cosmeticWorldObjects.Add(Spawn(w)); break;
                 case "modbox": Spawn(w); break;
                 case "move":
-                    Box(w).transform.position = Vec(w, 2);
-                    PlaceIn(Box(w).GetComponent<RoomVolumeCheck>(), w, 5);
+                    var moved = Box(w);
+                    moved.transform.position = Vec(w, 2);
+                    PlaceIn(moved.GetComponent<RoomVolumeCheck>(), w, 5);
                     break;
                 case "grab":
                 case "release":
@@ -83,8 +84,9 @@ namespace CosmeticBoxScanner.Example
                     else throw new ArgumentException("flag takes extraction or exploding");
                     break;
                 case "destroy":
-                    RoundDirector.instance.cosmeticWorldObjects.Remove(Box(w));
-                    Object.Destroy(Box(w).gameObject);
+                    var gone = Box(w);
+                    RoundDirector.instance.cosmeticWorldObjects.Remove(gone);
+                    Object.Destroy(gone.gameObject);
                     break;
                 case "key": Keyboard.current.Press(Parse<Key>(w, 1)); break;
                 case "wait":
@@ -128,7 +130,6 @@ namespace CosmeticBoxScanner.Example
             grabber.playerAvatar = player;
             eye = Add<Camera>();
             eye.transform.position = new Vector3(0f, EyeHeight, 0f);
-            page = null;
         }
 
         static T Add<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
@@ -152,7 +153,7 @@ namespace CosmeticBoxScanner.Example
             check.CurrentRooms.Clear();
             string room = Rest(w, from);
             if (room.Length == 0) return;
-            if (!rooms.TryGetValue(room, out var volume) || volume == null)
+            if (!rooms.TryGetValue(room, out var volume))
             {
                 var go = new GameObject(room == "truck" ? "Truck" : room == "extraction" ? "Extraction Point" : room);
                 go.transform.position = check.transform.position;

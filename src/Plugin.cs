@@ -89,7 +89,7 @@ namespace CosmeticBoxScanner
             host.AddComponent<BoxScanner>();
             host.AddComponent<ScannerUI>();
 
-            Log.LogInfo("Cosmetic Box Scanner 1.1.0 loaded. F6 panel, F7/F8 select, F9 markers, F10 clear.");
+            Log.LogInfo($"{PluginName} {PluginVersion} loaded. F6 panel, F7/F8 select, F9 markers, F10 clear.");
         }
     }
 }

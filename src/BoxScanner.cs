@@ -105,8 +105,7 @@ namespace CosmeticBoxScanner
         {
             try
             {
-                bool levelNow = IsInPlayableLevel();
-                if (!levelNow)
+                if (!IsInPlayableLevel())
                 {
                     if (InLevel || Boxes.Count > 0) Clear("left level");
                     InLevel = false;

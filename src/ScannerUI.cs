@@ -42,7 +42,7 @@ namespace CosmeticBoxScanner
 
         // GUI scale is tracked separately so a slider change rebuilds the styles.
         float lastScale = -1f;
-        GUIStyle styleRow, styleHeader, styleSmall, styleMarker, styleNav, styleShadow, styleCount;
+        GUIStyle styleRow, styleHeader, styleSmall, styleMarker, styleNav, styleCount;
         Texture2D texWhite, texArrow, texStar, texBoxFallback;
         Texture boxIcon;
         bool boxIconSearched;
@@ -451,7 +451,7 @@ namespace CosmeticBoxScanner
             {
                 var e = s.Boxes[i];
                 // The selected box is skipped here because DrawNavigation draws it.
-                if (e.InstanceId == SelectedId) continue;   // selected box gets the navigation marker instead
+                if (e.InstanceId == SelectedId) continue;
                 if (e.WaypointHidden) continue;
                 if (!ToScreen(cam, e.Position, out Vector2 p, out bool inFront)) continue;
 
@@ -611,7 +611,6 @@ namespace CosmeticBoxScanner
                 fontSize = Mathf.RoundToInt(16f * sc), fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.UpperCenter, wordWrap = false
             };
-            styleShadow = new GUIStyle(styleRow);
             styleCount = new GUIStyle(styleRow)
             {
                 fontSize = Mathf.RoundToInt(24f * sc), fontStyle = FontStyle.Bold,
